@@ -242,9 +242,9 @@ namespace AutoUpdate
 
                     logqueue.Clear();
                     this.ALLlistUpdateCount = logs.Count;
-                    foreach (Object o in logs)
+                    foreach (UpdateModel o in updateModel)
                     {
-                        logqueue.Enqueue(o.ToString());
+                        logqueue.Enqueue(new Uri(new Uri(StringHelper.UpdateUrl), o.FileName).ToString());
                     }
                     progressBar2.BeginInvoke(new ThreadStart(() => { progressBar2.Maximum = ALLlistUpdateCount; }));
                 }
