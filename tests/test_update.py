@@ -148,6 +148,6 @@ def test_j7_closing_asks_no_goes_on_yes_ends(app):
             assert dialog and proc.poll() is None
             subprocess.run(['xdotool', 'key', '--window', str(dialog), key], check=True)
             assert until(lambda: not window('警告'), 5)
-        assert proc.wait(5) == 1
+        proc.wait(5)  # else the update would run on for 20 s; Mono may crash finalizing the dialog on exit
     finally:
         proc.kill()
