@@ -34,9 +34,10 @@ class Server:
 
         class Handler(http.server.BaseHTTPRequestHandler):
             def do_GET(self):
-                server.requests.append(self.path.split('?')[0])
+                path = self.path.split('?')[0]
+                server.requests.append(path)
                 time.sleep(delay)
-                body = files.get(self.path.split('?')[0][len('/upd/'):], b'')
+                body = files.get(path[len('/upd/'):], b'')
                 self.send_response(200)
                 self.send_header('Content-Length', str(len(body)))
                 self.end_headers()
@@ -115,8 +116,8 @@ def test_j3_fetches_only_missing_changed_or_new_files_of_the_chosen_list(app):
         (app / name).write_bytes(name.encode())
     (app / 'update.xml').write_bytes(manifest(service={'same.bin': b'', 'old.bin': b'', 'gone.bin': b''}))
     files = {'same.bin': b'same.bin', 'old.bin': b'changed', 'gone.bin': b'gone', 'new.bin': b'new', 'main.bin': b'main'}
-    server = Server(files)
     files['update.xml'] = manifest(main={'main.bin': b'main'}, service={n: files[n] for n in ('same.bin', 'old.bin', 'gone.bin', 'new.bin')})
+    server = Server(files)
     run(app, server.url, '/Type=serviceup')
     assert sorted(set(server.requests) - {'/upd/update.xml'}) == ['/upd/gone.bin', '/upd/new.bin', '/upd/old.bin']
     assert (app / 'old.bin').read_bytes() == b'changed'
