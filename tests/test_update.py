@@ -4,6 +4,7 @@ import hashlib, http.server, os, re, shutil, socket, subprocess, threading, time
 import xml.etree.ElementTree as ET
 import pytest
 from Xlib import X, display
+from Xlib.error import XError
 from Xlib.protocol import event
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
@@ -83,9 +84,15 @@ def started(app, wanted):
 
 def window(name):
     d = display.Display()
-    for w in d.screen().root.query_tree().children:
-        if w.get_full_text_property(d.intern_atom('_NET_WM_NAME')) == name and w.get_attributes().map_state == X.IsViewable:
-            return w.id
+    try:
+        for w in d.screen().root.query_tree().children:
+            try:
+                if w.get_full_text_property(d.intern_atom('_NET_WM_NAME')) == name and w.get_attributes().map_state == X.IsViewable:
+                    return w.id
+            except XError:  # the window was destroyed while the list was read
+                pass
+    finally:
+        d.close()
 
 
 def close(wid):
