@@ -124,7 +124,7 @@ namespace AutoUpdate
                     }
                     if (autoupdater == null)
                     {
-                        label1.BeginInvoke(new ThreadStart(() => { label1.Text = "第" + (i + 1) + "次下载失败，2秒后重试..."; })); ;
+                        label1.BeginInvoke(new ThreadStart(() => { label1.Text = "第" + (i + 1) + "次下载失败，2秒后重试..."; }));
                         Thread.Sleep(2000);
                     }
                     else
@@ -134,7 +134,7 @@ namespace AutoUpdate
                 }
                 catch (Exception ex)
                 {
-                    label1.BeginInvoke(new ThreadStart(() => { label1.Text = "第" + (i + 1) + "次下载失败，2秒后重试..."; })); ;
+                    label1.BeginInvoke(new ThreadStart(() => { label1.Text = "第" + (i + 1) + "次下载失败，2秒后重试..."; }));
                     Logs.Error("下载更新信息配置文件出错", ex);
                     Thread.Sleep(2000);
                 }
@@ -254,7 +254,7 @@ namespace AutoUpdate
             }
             else
             {
-                label1.BeginInvoke(new ThreadStart(() => { label1.Text = "下载更新信息配置文件失败"; }));;
+                label1.BeginInvoke(new ThreadStart(() => { label1.Text = "下载更新信息配置文件失败"; }));
                 ChecktoUpdate();
             }
         }
@@ -382,7 +382,7 @@ namespace AutoUpdate
                 }
                 else
                 {
-                    label1.BeginInvoke(new ThreadStart(() => { this.label1.Text = "正在启动失败,缺少文件"; }));;
+                    label1.BeginInvoke(new ThreadStart(() => { this.label1.Text = "正在启动失败,缺少文件"; }));
                 }
                 UIPlus ui = new UIPlus();
                 ui.ProcessApp("MonitorService", 1);
