@@ -30,7 +30,7 @@ namespace AutoUpdate
         ProgressBar progressBar2;
         Label label3;
 
-        Queue<string> logqueue = new Queue<string>();
+        Queue<string> urlqueue = new Queue<string>();
         private int ALLlistUpdateCount = 0;
 
         public Main(string[] args)
@@ -240,11 +240,11 @@ namespace AutoUpdate
                         }
                     }
 
-                    logqueue.Clear();
+                    urlqueue.Clear();
                     this.ALLlistUpdateCount = logs.Count;
                     foreach (UpdateModel o in updateModel)
                     {
-                        logqueue.Enqueue(new Uri(new Uri(StringHelper.UpdateUrl), o.FileName).ToString());
+                        urlqueue.Enqueue(new Uri(new Uri(StringHelper.UpdateUrl), o.FileName).ToString());
                     }
                     progressBar2.BeginInvoke(new ThreadStart(() => { progressBar2.Maximum = ALLlistUpdateCount; }));
                 }
@@ -260,7 +260,7 @@ namespace AutoUpdate
         }
         void NextBeginUpdate()
         {
-            if (logqueue.Count > 0)
+            if (urlqueue.Count > 0)
             {
                 this.progressBar1.BeginInvoke(new ThreadStart(() =>
                 {
@@ -272,9 +272,9 @@ namespace AutoUpdate
                 }));
                 this.label1.BeginInvoke(new ThreadStart(() =>
                 {
-                    this.label1.Text = " 正在更新:" + (ALLlistUpdateCount - logqueue.Count) + "/" + ALLlistUpdateCount;
+                    this.label1.Text = " 正在更新:" + (ALLlistUpdateCount - urlqueue.Count) + "/" + ALLlistUpdateCount;
                 }));
-                string url = logqueue.Dequeue();
+                string url = urlqueue.Dequeue();
                 WebClient webclient = new WebClient();
                 ServicePointManager.DefaultConnectionLimit = 8;
                 webclient.DownloadFileCompleted += webclient_DownloadFileCompleted;
@@ -300,7 +300,7 @@ namespace AutoUpdate
         }
         void webclient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            if (logqueue.Count > 0)
+            if (urlqueue.Count > 0)
             {
                 NextBeginUpdate();
             }
