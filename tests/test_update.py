@@ -104,7 +104,7 @@ def close(wid):
     d.flush()
 
 
-def test_j1_no_argument_shows_the_window(app):
+def test_no_argument_shows_the_window(app):
     proc = start(app, closed_url())
     try:
         assert until(lambda: window('AutoUpdate'))
@@ -112,13 +112,13 @@ def test_j1_no_argument_shows_the_window(app):
         proc.kill()
 
 
-def test_j2_no_server_logs_each_try_and_starts_the_program(app):
+def test_no_server_logs_each_try_and_starts_the_program(app):
     run(app, closed_url())
     assert (app / 'Update.log').read_text(encoding='utf-8-sig').count('ERROR 下载更新信息配置文件出错') == 3
     assert 'AutoUpdate.exe' in started(app, {'AutoUpdate.exe'})
 
 
-def test_j3_fetches_only_missing_changed_or_new_files_of_the_chosen_list(app):
+def test_fetches_only_missing_changed_or_new_files_of_the_chosen_list(app):
     for name in ('same.bin', 'old.bin'):
         (app / name).write_bytes(name.encode())
     (app / 'update.xml').write_bytes(manifest(service={'same.bin': b'', 'old.bin': b'', 'gone.bin': b''}))
@@ -130,7 +130,7 @@ def test_j3_fetches_only_missing_changed_or_new_files_of_the_chosen_list(app):
     assert (app / 'old.bin').read_bytes() == b'changed'
 
 
-def test_j5_first_run_downloads_every_file_and_saves_the_servers_manifest(app):
+def test_first_run_downloads_every_file_and_saves_the_servers_manifest(app):
     files = {'a.bin': os.urandom(300000), 'b.dll': os.urandom(1000)}
     files['update.xml'] = manifest(main=dict(files))
     run(app, Server(files).url)
@@ -142,12 +142,12 @@ def test_j5_first_run_downloads_every_file_and_saves_the_servers_manifest(app):
 
 @pytest.mark.parametrize('arg, program', [('/Type=startup', {'AutoUpdate.exe startup'}),
                                           ('/Type=serviceup', set()), ('/Type=other', {'AutoUpdate.exe'})])
-def test_j6_starts_the_program_of_the_update_type_and_the_monitor_service(app, arg, program):
+def test_starts_the_program_of_the_update_type_and_the_monitor_service(app, arg, program):
     run(app, Server({'update.xml': manifest()}).url, arg)
     assert started(app, program) - {'MonitorService.exe'} == program
 
 
-def test_j7_closing_asks_no_goes_on_yes_ends(app):
+def test_closing_asks_no_goes_on_yes_ends(app):
     proc = start(app, Server({}, delay=30).url)
     try:
         for key in ('n', 'y'):
